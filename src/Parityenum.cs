@@ -1,0 +1,12 @@
+namespace Modbus
+{
+    /// <summary>
+    /// Serial parity choice; Non means no parity bit.
+    /// </summary>
+    public enum Parityenum
+    {
+        Non,
+        Even,
+        Odd
+    }
+}
