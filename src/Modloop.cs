@@ -1,7 +1,7 @@
 using System;
 using Modbus.Device; // NModbus4 for
 using System.IO.Ports; // also for com port handling
-using MyModbus;
+using static Modbus.MyModbus;
 using System.Net.Sockets;
 using System.Threading;
 using System.Diagnostics; // for Stopwatch

@@ -106,7 +106,7 @@ namespace Modbus
             public ConnectionType Type;
 
 
-            public enum ConnectionType { TCP, ASCII, RTU };
+            public enum ConnectionType { IP, ASCII, RTU };
 
             public enum FunctionType
             {
