@@ -227,9 +227,15 @@ namespace Modbus.Device
         }
     }
 
+    /// <summary>
+    /// Modbus RTU (slave address, request, CRC-16 low byte first) or Modbus ASCII (':', hex digits
+    /// of slave address, request and LRC, CR LF) on a serial port; the reply must come within the
+    /// port's ReadTimeout.
+    /// </summary>
     public class ModbusSerialMaster : ModbusMaster
     {
         private SerialPort port;
+        private bool ascii;
 
         public static ModbusSerialMaster CreateRtu(SerialPort port)
         {
@@ -240,14 +246,83 @@ namespace Modbus.Device
 
         public static ModbusSerialMaster CreateAscii(SerialPort port)
         {
-            ModbusSerialMaster master = new ModbusSerialMaster();
-            master.port = port;
+            ModbusSerialMaster master = CreateRtu(port);
+            master.ascii = true;
             return master;
         }
 
         protected override byte[] Exchange(byte slave, byte[] request)
         {
-            throw new NotSupportedException("Serial framing is not written yet");
+            byte[] frame = new byte[request.Length + 1];
+            frame[0] = slave;
+            Array.Copy(request, 0, frame, 1, request.Length);
+            port.DiscardInBuffer();
+            byte[] reply;
+            if (ascii == true)
+            {
+                byte lrc = 0;
+                foreach (byte b in frame)
+                {
+                    lrc -= b;
+                }
+                port.Write(":" + BitConverter.ToString(frame).Replace("-", "") + lrc.ToString("X2") + "\r\n");
+                string text = port.ReadTo("\r\n");
+                if (text.StartsWith(":") == false || text.Length < 7 || text.Length % 2 == 0)
+                {
+                    throw new IOException("Bad ASCII frame from slave " + slave);
+                }
+                reply = new byte[text.Length / 2];
+                lrc = 0;
+                for (int i = 0; i < reply.Length; i++)
+                {
+                    reply[i] = Convert.ToByte(text.Substring(1 + 2 * i, 2), 16);
+                    lrc += reply[i];
+                }
+                if (lrc != 0)
+                {
+                    throw new IOException("Bad LRC from slave " + slave);
+                }
+                Array.Resize(ref reply, reply.Length - 1);
+            }
+            else
+            {
+                ushort crc = Crc(frame, frame.Length);
+                port.Write(frame, 0, frame.Length);
+                port.Write(new byte[] { (byte)crc, (byte)(crc >> 8) }, 0, 2);
+                // Address, function code and its first byte tell how long the rest is.
+                byte[] head = Readfully(port.BaseStream, 3);
+                int rest = (head[1] & 0x80) != 0 ? 0 : head[1] <= 4 ? head[2] : 3;
+                reply = new byte[3 + rest + 2];
+                Array.Copy(head, reply, 3);
+                Array.Copy(Readfully(port.BaseStream, rest + 2), 0, reply, 3, rest + 2);
+                crc = Crc(reply, reply.Length - 2);
+                if (reply[reply.Length - 2] != (byte)crc || reply[reply.Length - 1] != (byte)(crc >> 8))
+                {
+                    throw new IOException("Bad CRC from slave " + slave);
+                }
+                Array.Resize(ref reply, reply.Length - 2);
+            }
+            if (reply[0] != slave)
+            {
+                throw new IOException("Reply from slave " + reply[0] + " instead of " + slave);
+            }
+            byte[] pdu = new byte[reply.Length - 1];
+            Array.Copy(reply, 1, pdu, 0, pdu.Length);
+            return pdu;
+        }
+
+        private static ushort Crc(byte[] data, int length)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= data[i];
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc & 1) != 0 ? (ushort)(crc >> 1 ^ 0xA001) : (ushort)(crc >> 1);
+                }
+            }
+            return crc;
         }
 
         public override void Dispose()

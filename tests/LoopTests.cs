@@ -99,6 +99,34 @@ public class LoopTests
         Assert.Equal(0, error.Functionerrors[4].Functionerrorcode);
     }
 
+    // The README's test command links each serial device stand-in's pty pair here.
+    [Theory]
+    [InlineData(ModbusConnection.ConnectionType.RTU, "/tmp/modbus-rtu")]
+    [InlineData(ModbusConnection.ConnectionType.ASCII, "/tmp/modbus-ascii")]
+    public void Serial_loop_writes_to_and_reads_from_the_device(ModbusConnection.ConnectionType type, string comport)
+    {
+        Entry UC = new Entry();
+        UC.Setmodbusregister(100, 1234);
+        UC.Setmodbusregister(101, 1);
+        ModbusConnection conn = Connection(UC, type);
+        conn.Serialdetails.Comport = comport;
+        conn.Serialdetails.RS485mode = true;
+        Addfunction(conn, ModbusConnection.FunctionType.Write_SingleRegister, 50, 1, 100);
+        Addfunction(conn, ModbusConnection.FunctionType.Write_MultiplyCoils, 50, 2, 100);
+        Addfunction(conn, ModbusConnection.FunctionType.Read_HoldingRegisters, 50, 1, 200);
+        Addfunction(conn, ModbusConnection.FunctionType.Read_Coils, 50, 2, 201);
+        Addfunction(conn, ModbusConnection.FunctionType.Read_InputRegisters, 7, 1, 203);
+        conn.Functions[4].Slaveaddress = 0;
+
+        Runonce(conn);
+
+        Assert.Equal(1234, Register(UC, 200));
+        Assert.Equal(1, Register(UC, 201));
+        Assert.Equal(1, Register(UC, 202));
+        Assert.Equal(7, Register(UC, 203));
+        Assert.Equal(1, conn.Functions[4].Slaveaddress);
+    }
+
     [Fact]
     public void Stoploop_after_a_good_run_closes_the_link_and_writes_nothing_the_host_cannot_give()
     {
