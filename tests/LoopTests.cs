@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Modbus;
@@ -160,6 +162,32 @@ public class LoopTests
         error.Functionerrors[0].Functionerrorstring = "";
         Thread.Sleep(100);
         Assert.Equal("", error.Functionerrors[0].Functionerrorstring);
+    }
+
+    [Fact]
+    public void Killloop_aborts_a_loop_that_Stoploop_does_not_end()
+    {
+        // A device that takes the request and answers only after the loop was killed.
+        TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        Entry UC = new Entry();
+        ModbusConnection conn = Connection(UC, ModbusConnection.ConnectionType.IP);
+        conn.TCPdetails.Portnumber = ((IPEndPoint)device.LocalEndpoint).Port;
+        Addfunction(conn, ModbusConnection.FunctionType.Read_HoldingRegisters, 0, 1, 0);
+        conn.Modloopinst.Startloop();
+        NetworkStream stream = device.AcceptTcpClient().GetStream();
+        byte[] request = new byte[12];
+        Assert.Equal(12, stream.Read(request, 0, 12));
+        conn.Modloopinst.Stoploop();
+        Thread.Sleep(300);
+        Assert.True(conn.Modloopinst.running);
+
+        conn.Modloopinst.Killloop();
+        Thread.Sleep(100);
+        stream.Write(new byte[] { request[0], request[1], 0, 0, 0, 5, 1, 3, 2, 0, 7 }, 0, 11);
+        Thread.Sleep(300);
+        Assert.Equal("", conn.Modloopinst.MError.Functionerrors[0].Line1);
+        device.Stop();
     }
 
     [Fact]
