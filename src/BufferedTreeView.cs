@@ -6,8 +6,8 @@ namespace Modbus
 {
     internal class BufferedTreeView : TreeView
     {
-        private const int TVM_SETEXTENDEDSTYLE = 0x1128;
-        private const int TVM_GETEXTENDEDSTYLE = 0x1129;
+        private const int TVM_SETEXTENDEDSTYLE = 0x112C;
+        private const int TVM_GETEXTENDEDSTYLE = 0x112D;
         private const int TVS_EX_DOUBLEBUFFER = 0x0004;
 
         [DllImport("user32.dll", EntryPoint = "SendMessage")]

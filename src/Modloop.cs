@@ -71,6 +71,7 @@ namespace Modbus
                 Loopinstance = new Thread(Loop);
             }
             Loopinstance.IsBackground = true;
+            dorun = true;
             Loopinstance.Start();
         }
 
@@ -85,14 +86,13 @@ namespace Modbus
 
         /// <summary>
         /// Thread body. It sets up error slots, waits until the link opens, then runs profile
-        /// functions until dorun is cleared. Closeport and clearing running happen only when the
-        /// main loop ends normally.
+        /// functions until dorun is cleared. Closeport happens only when the main loop ends
+        /// normally.
         /// </summary>
         private void Loop() // thread running this
         {
             System.Threading.Thread.Sleep(50);
             running = true;
-            dorun = true;
             // Builds one error slot per profile function, in the same order as conn.Functions.
             // Every function method and Seterror index MError.Functionerrors by the function
             // number, so the two lists must match in length before the first cycle.
@@ -117,6 +117,7 @@ namespace Modbus
                 Thread.Sleep(10);
                 if (dorun == false)
                 {
+                    running = false;
                     return;
                 }
             }
@@ -201,6 +202,10 @@ namespace Modbus
                     // wrap it in a new master.
                     if (firstmakeport == true)
                     {
+                        if (TCPclient != null)
+                        {
+                            TCPclient.Close();
+                        }
                         TCPclient = new TcpClient(ip, portnumber);
                         firstmakeport = false;
                     }
@@ -229,6 +234,10 @@ namespace Modbus
             }
             try
             {
+                if (COMport != null && firstmakeport == true)
+                {
+                    COMport.Close();
+                }
                 COMport = new SerialPort(conn.Serialdetails.Comport);
                 COMport.BaudRate = conn.Serialdetails.Baudrate;
                 COMport.DataBits = conn.Serialdetails.Databits;

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Modbus;
@@ -158,10 +160,23 @@ public class LoopTests
         Assert.NotEqual("", error.Connectionerrorstring);
 
         conn.Modloopinst.Stoploop();
-        Thread.Sleep(100);
+        Waitfor(() => conn.Modloopinst.running == false);
         error.Functionerrors[0].Functionerrorstring = "";
         Thread.Sleep(100);
         Assert.Equal("", error.Functionerrors[0].Functionerrorstring);
+    }
+
+    // Starts a loop that reads one holding register from device, and takes its first request there.
+    private static ModbusConnection Startwithdevice(TcpListener device, byte[] request, out NetworkStream stream)
+    {
+        device.Start();
+        ModbusConnection conn = Connection(new Entry(), ModbusConnection.ConnectionType.IP);
+        conn.TCPdetails.Portnumber = ((IPEndPoint)device.LocalEndpoint).Port;
+        Addfunction(conn, ModbusConnection.FunctionType.Read_HoldingRegisters, 0, 1, 0);
+        conn.Modloopinst.Startloop();
+        stream = device.AcceptTcpClient().GetStream();
+        Assert.Equal(12, stream.Read(request, 0, 12));
+        return conn;
     }
 
     [Fact]
@@ -169,15 +184,9 @@ public class LoopTests
     {
         // A device that takes the request and answers only after the loop was killed.
         TcpListener device = new TcpListener(IPAddress.Loopback, 0);
-        device.Start();
-        Entry UC = new Entry();
-        ModbusConnection conn = Connection(UC, ModbusConnection.ConnectionType.IP);
-        conn.TCPdetails.Portnumber = ((IPEndPoint)device.LocalEndpoint).Port;
-        Addfunction(conn, ModbusConnection.FunctionType.Read_HoldingRegisters, 0, 1, 0);
-        conn.Modloopinst.Startloop();
-        NetworkStream stream = device.AcceptTcpClient().GetStream();
         byte[] request = new byte[12];
-        Assert.Equal(12, stream.Read(request, 0, 12));
+        NetworkStream stream;
+        ModbusConnection conn = Startwithdevice(device, request, out stream);
         conn.Modloopinst.Stoploop();
         Thread.Sleep(300);
         Assert.True(conn.Modloopinst.running);
@@ -206,6 +215,75 @@ public class LoopTests
         Waitfor(() => error.Functionerrors[0].Functionerrorcode == 0);
         conn.Modloopinst.Stoploop();
         Waitfor(() => conn.Modloopinst.running == false);
+    }
+
+    [Fact]
+    public void A_failed_call_closes_the_old_link_before_it_opens_a_new_one()
+    {
+        TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+        byte[] request = new byte[12];
+        NetworkStream first;
+        ModbusConnection conn = Startwithdevice(device, request, out first);
+        first.Write(new byte[] { request[0], request[1], 0, 0, 0, 3, 1, 0x83, 2 }, 0, 9);
+        TcpClient second = device.AcceptTcpClient();
+        first.ReadTimeout = 2000;
+        Assert.Equal(0, first.Read(request, 0, 12));
+
+        device.Stop();
+        second.Close();
+        conn.Modloopinst.Stoploop();
+        Waitfor(() => conn.Modloopinst.running == false);
+    }
+
+    [DllImport("libc")]
+    private static extern int readlink(string path, byte[] buffer, int size);
+
+    private static string Linktarget(string path)
+    {
+        byte[] buffer = new byte[256];
+        int length = readlink(path, buffer, buffer.Length);
+        return length < 0 ? "" : Encoding.ASCII.GetString(buffer, 0, length);
+    }
+
+    // How many of this process's open files are the pty that comport links to.
+    private static int Openports(string comport)
+    {
+        string pty = Linktarget(comport);
+        int count = 0;
+        foreach (string fd in Directory.GetFileSystemEntries("/proc/self/fd"))
+        {
+            if (Linktarget(fd) == pty)
+            {
+                count++;
+            }
+        }
+        return count;
+    }
+
+    [Fact]
+    public void A_new_start_or_a_failed_serial_call_frees_the_old_port_before_it_opens_it_again()
+    {
+        Entry UC = new Entry();
+        ModbusConnection conn = Connection(UC, ModbusConnection.ConnectionType.RTU);
+        conn.Serialdetails.Comport = "/tmp/modbus-rtu";
+        Addfunction(conn, ModbusConnection.FunctionType.Read_InputRegisters, 7, 1, 0);
+        Modbuserror error = conn.Modloopinst.MError;
+        conn.Modloopinst.Startloop();
+        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0].Functionerrorcode == 0);
+        conn.Modloopinst.Startloop();
+        Thread.Sleep(100);
+        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0].Functionerrorcode == 0);
+        conn.Modloopinst.Stoploop();
+        Waitfor(() => conn.Modloopinst.running == false);
+        Assert.Equal(0, Openports("/tmp/modbus-rtu"));
+
+        Addfunction(conn, ModbusConnection.FunctionType.Read_HoldingRegisters, 5000, 1, 0);
+        conn.Modloopinst.Startloop();
+        Waitfor(() => error.Functionerrors.Count == 2 && error.Functionerrors[1].Functionerrorstring == "Loop waiting...");
+        Waitfor(() => error.Functionerrors[0].Functionerrorcode == 0);
+        conn.Modloopinst.Stoploop();
+        Waitfor(() => conn.Modloopinst.running == false);
+        Assert.Equal(0, Openports("/tmp/modbus-rtu"));
     }
 
     [Fact]
