@@ -126,8 +126,8 @@ public class FormTests
             form.UCstartregisterbox.Text = "40";
             form.Applybutton.PerformClick();
             form.Startbutton.PerformClick();
-            LoopTests.Waitfor(() => form.Statuslabel.Text.Contains("Values:5, 6, "));
-            Assert.Contains("Function: 0 Type:Read_InputRegisters,Start:5,Count:2,Slave:0,UCreg:40,Resp.:", form.Statuslabel.Text);
+            LoopTests.Waitfor(() => form.Statuslabel.Text.Contains("Function: 0 Type:Read_InputRegisters,Start:5,Count:2,Slave:0,UCreg:40,Resp.:"));
+            Assert.Contains("Values:5, 6, ", form.Statuslabel.Text);
             Assert.Contains("ReadInputRegisters: Slave:0 ModRegStart:5 Modregcount:2 UCRegStart:40", form.Statuslabel.Text);
         });
         Assert.Equal(6, LoopTests.Register(UC, 41));

@@ -269,10 +269,10 @@ public class LoopTests
         Addfunction(conn, ModbusConnection.FunctionType.Read_InputRegisters, 7, 1, 0);
         Modbuserror error = conn.Modloopinst.MError;
         conn.Modloopinst.Startloop();
-        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0].Functionerrorcode == 0);
+        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0].Functionerrorstring.StartsWith("Type:"));
+        ModbusFunctionError first = error.Functionerrors[0];
         conn.Modloopinst.Startloop();
-        Thread.Sleep(100);
-        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0].Functionerrorcode == 0);
+        Waitfor(() => error.Functionerrors.Count == 1 && error.Functionerrors[0] != first && error.Functionerrors[0].Functionerrorstring.StartsWith("Type:"));
         conn.Modloopinst.Stoploop();
         Waitfor(() => conn.Modloopinst.running == false);
         Assert.Equal(0, Openports("/tmp/modbus-rtu"));

@@ -15,7 +15,8 @@ for kind in rtu ascii; do
     pids="$pids $!"
 done
 sleep 1
-LD_PRELOAD=$PWD/stubs/bin/ptyserial.so xvfb-run -a dotnet test tests --no-build
+# -noreset: a loaded Xvfb that resets when a client leaves refuses the next one meanwhile.
+LD_PRELOAD=$PWD/stubs/bin/ptyserial.so xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test tests --no-build
 result=$?
 kill $pids
 exit $result
