@@ -217,7 +217,7 @@ namespace Modbus
                 catch (SocketException e)
                 {
                     this.MError.Connectionerrorcode = 1;
-                    this.MError.Connectionerrorstring = e.Message.ToString();
+                    this.MError.Connectionerrorstring = e.Message;
                     return false;
                 }
                 this.MError.Connectionerrorcode = 0;
@@ -296,11 +296,11 @@ namespace Modbus
                 {
                     // If Type is neither RTU nor ASCII, Serialmaster is not assigned here. A null
                     // master then throws on the next line and is reported as a connection error.
-                    Serialmaster = (ModbusSerialMaster)ModbusSerialMaster.CreateRtu(COMport);
+                    Serialmaster = ModbusSerialMaster.CreateRtu(COMport);
                 }
                 else if (conn.Type == ModbusConnection.ConnectionType.ASCII)
                 {
-                    Serialmaster = (ModbusSerialMaster)ModbusSerialMaster.CreateAscii(COMport);
+                    Serialmaster = ModbusSerialMaster.CreateAscii(COMport);
                 }
                 // Retries is taken from the profile for both serial and IP masters, so one failing
                 // call may take several timeouts before it throws.
@@ -311,7 +311,7 @@ namespace Modbus
             catch (Exception e)
             {
                 this.MError.Connectionerrorcode = 1;
-                this.MError.Connectionerrorstring = e.Message.ToString();
+                this.MError.Connectionerrorstring = e.Message;
                 return false;
             }
             this.MError.Connectionerrorcode = 0;
@@ -800,7 +800,7 @@ namespace Modbus
             firstmakeport = true;
             CreatePort(); // reopen the port!
             this.MError.Connectionerrorcode = 1;
-            this.MError.Connectionerrorstring = e.Message.ToString();
+            this.MError.Connectionerrorstring = e.Message;
             for (int i = 0; i < this.MError.Functionerrors.Count; i++)
             {
                 this.MError.Functionerrors[i].Functionerrorcode = 1;
